@@ -68,7 +68,7 @@ namespace CastCommandCompanion
             {
                 l.Left = 20; l.Top = y; l.Width = 520; l.Height = 21; l.ForeColor = Txt;
                 Controls.Add(l);
-                y += 22;
+                y += l == lState ? 36 : 22;
             }
             lState.ForeColor = Muted;
             lState.Height = 36;
