@@ -19,7 +19,7 @@ namespace CastCommandCompanion
             try
             {
                 if (host == "")
-                    throw new InvalidOperationException("nicht mit CastCommand verbunden");
+                    throw new InvalidOperationException("nicht verbunden");
                 string offered = (await http.GetStringAsync(host + "/companion/version")).Trim();
                 if (Full(offered) <= Full(Application.ProductVersion))
                 {

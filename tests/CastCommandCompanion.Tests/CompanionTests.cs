@@ -182,7 +182,7 @@ namespace CastCommandCompanion.Tests
         [Fact]
         public void UpdateCheckSaysWhyAndLeavesCurrentExeAlone()
         {
-            Assert.Contains("nicht mit CastCommand verbunden", Run(StartApp().UpdateNowAsync()));
+            Assert.Contains("nicht verbunden", Run(StartApp().UpdateNowAsync()));
             var app = Connect();
             Assert.StartsWith("Update-Suche fehlgeschlagen:", Run(app.UpdateNowAsync()));
             server.Update = typeof(CompanionContext).Assembly.Location;
