@@ -77,10 +77,11 @@ namespace CastCommandCompanion.Tests
             server.Start();
         }
 
-        CompanionContext Connect()
+        // Nur ein Companion je Test: zwei teilen sich die Einstellungen (dieselbe Id) und nähmen sich die Zulassung weg.
+        CompanionContext Connect(CompanionContext app = null)
         {
             Serve(FreePort());
-            var app = StartApp();
+            app = app ?? StartApp();
             Wait(() => server.Admit());
             Wait(() => app.Connected);
             return app;
@@ -182,8 +183,9 @@ namespace CastCommandCompanion.Tests
         [Fact]
         public void UpdateCheckSaysWhyAndLeavesCurrentExeAlone()
         {
-            Assert.Contains("nicht verbunden", Run(StartApp().UpdateNowAsync()));
-            var app = Connect();
+            var app = StartApp();
+            Assert.Contains("nicht verbunden", Run(app.UpdateNowAsync()));
+            Connect(app);
             Assert.StartsWith("Update-Suche fehlgeschlagen:", Run(app.UpdateNowAsync()));
             server.Update = typeof(CompanionContext).Assembly.Location;
             Assert.StartsWith("Aktuell", Run(app.UpdateNowAsync()));
