@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -140,6 +141,17 @@ namespace CastCommandCompanion.Tests
             app.SetCamera(true);
             Wait(() => server.Admit());
             Wait(() => app.Connected);
+        }
+
+        [Fact]
+        public void StatusLinesDoNotHideEachOther()
+        {
+            using (var f = new InfoForm(StartApp()))
+            {
+                var rows = f.Controls.Cast<Control>().Where(c => c.Left == 20 && c.Width == 520).OrderBy(c => c.Top).ToList();
+                for (int i = 1; i < rows.Count; i++)
+                    Assert.True(rows[i - 1].Bottom <= rows[i].Top, "Zeile " + i + " verdeckt");
+            }
         }
 
         [Fact]
