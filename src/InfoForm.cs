@@ -25,7 +25,7 @@ namespace CastCommandCompanion
         readonly CheckBox cUpd = new CheckBox { Text = "Companion automatisch aktualisieren" };
         readonly CheckBox cDeck = new CheckBox { Text = "Stream-Deck-Plugin automatisch installieren und aktuell halten" };
         /// <summary>
-        /// Status is polled every 2 s by Refresh2, not pushed by the context. Labels can therefore
+        /// Status is polled every 2 s by RefreshStatus, not pushed by the context. Labels can therefore
         /// lag state changes by up to one interval.
         /// </summary>
         readonly Timer tick = new Timer { Interval = 2000 };
@@ -113,14 +113,14 @@ namespace CastCommandCompanion
             y += 92;
 
             // Aktionen in Zweierreihen: Namen/Verbinden | Stream-Deck-Plugin/Protokoll | Updates | Schließen/Beenden.
-            Btn("Diesen PC umbenennen …", 20, y, 250, (s, e) => { app.RenamePc(); Refresh2(); });
+            Btn("Diesen PC umbenennen …", 20, y, 250, (s, e) => { app.RenamePc(); RefreshStatus(); });
             Btn("Neu mit CastCommand verbinden", 290, y, 250, (s, e) =>
             {
                 if (MessageBox.Show(this, "Die Verbindung zu CastCommand trennen und neu suchen? Am Haupt-PC muss danach wieder „Zulassen“ geklickt werden.", "CastCommand Companion", MessageBoxButtons.YesNo) == DialogResult.Yes)
                     app.Reconnect();
             });
             y += 40;
-            Btn("Stream-Deck-Plugin jetzt installieren", 20, y, 250, async (s, e) => { await app.StreamDeckAsync(true); Refresh2(); });
+            Btn("Stream-Deck-Plugin jetzt installieren", 20, y, 250, async (s, e) => { await app.StreamDeckAsync(true); RefreshStatus(); });
             Btn("Protokoll öffnen", 290, y, 250, (s, e) =>
             {
                 // Opening the log goes through the shell, which fails when the file does not exist
@@ -138,7 +138,7 @@ namespace CastCommandCompanion
             bUpd = Btn("Jetzt nach Updates suchen", 360, y, 180, async (s, e) =>
             {
                 bUpd.Enabled = false;
-                // Refresh2 leaves lVer alone while its text starts with "Prüfe". The timer
+                // RefreshStatus leaves lVer alone while its text starts with "Prüfe". The timer
                 // therefore does not overwrite the in-progress message before the result arrives.
                 lVer.Text = "Prüfe …";
                 string res = await app.UpdateNowAsync();
@@ -161,9 +161,9 @@ namespace CastCommandCompanion
             // tray. Other close reasons, such as Windows shutdown or Application.Exit, are let
             // through.
             FormClosing += (s, e) => { if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } };
-            tick.Tick += (s, e) => Refresh2();
+            tick.Tick += (s, e) => RefreshStatus();
             tick.Start();
-            Refresh2();
+            RefreshStatus();
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace CastCommandCompanion
             return b;
         }
 
-        void Refresh2()
+        void RefreshStatus()
         {
             // A hidden form skips the whole refresh, including the OBS and Stream Deck probes, and
             // catches up on the next tick after it is shown.
