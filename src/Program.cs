@@ -382,7 +382,7 @@ namespace CastCommandCompanion
         // Entrypoint mit Einmal-Prüfung: ein laufender Companion reicht – weitere
         // Instanzen teilten sich sonst den bekannten Port und fingen Bilder anderer ab.
         // --port N überschreibt den Discovery-Port → eine zweite
-        // paralell laufende Instanz für Loopback-Tests.
+        // parallel laufende Instanz für Loopback-Tests.
         [STAThread]
         static void Main(string[] args)
         {
@@ -402,9 +402,9 @@ namespace CastCommandCompanion
                 ServicePointManager.DefaultConnectionLimit = 64;
                 // The port override needs a parsable number right after --port; otherwise
                 // Discovery.Port keeps its value, e.g. "--port abc" is ignored.
-                int pi = Array.IndexOf(args, "--port");
-                if (pi >= 0 && pi + 1 < args.Length && int.TryParse(args[pi + 1], out int pp))
-                    Discovery.Port = pp;
+                int portIndex = Array.IndexOf(args, "--port");
+                if (portIndex >= 0 && portIndex + 1 < args.Length && int.TryParse(args[portIndex + 1], out int port))
+                    Discovery.Port = port;
                 Application.Run(new CompanionContext(args.Contains("--tray")));
             }
         }
