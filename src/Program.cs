@@ -23,13 +23,13 @@ namespace CastCommandCompanion
         internal static readonly System.Web.Script.Serialization.JavaScriptSerializer Json = new System.Web.Script.Serialization.JavaScriptSerializer();
 
         public string Id = "", Name = "", Host = "", Key = "";
-        public bool Camera = true;          // sich additiv melden (false = Kamera-Einstellung im Lobby-Dialog wurde abgewählt)
+        public bool Camera = true;          // Kameras an CastCommand senden (false = im Fenster abgewählt)
         public string CamDevices = "";      // zuletzt gewünschte Kameraliste (Komma-getrennt)
-        public string UiAccent = "";        // „A057B0"-Stil (Basis von --fc) oder leer = Standard-Violett
+        public string UiAccent = "";        // „#A057B0“-Stil (Theme-Farbe von CastCommand) oder leer = Standard-Violett
         public string StreamDeckOffered = ""; // Kopplung vorgeschlagen für diesen Mac?
         public bool StreamDeckDone = false; // Mac-seitig gebaut + gestartet?
         public bool AutoUpdate = true;      // Updates automatisch holen + anwenden (ohne Nachfrage)
-        public bool StreamDeckAuto = true;  // fehlende Voraussetzung still nachholen (umschaltbar im Kontextmenü, gilt für alle Gäste)
+        public bool StreamDeckAuto = true;  // Stream-Deck-Plugin still installieren und aktuell halten (umschaltbar im Fenster)
 
         public static Settings Load()
         {
